@@ -141,6 +141,7 @@ public static class Host
                 var view = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), player.transform.position, Quaternion.identity);
                 ZNetView.m_initZDO = null;
                 view.name = "Player(Observer)";
+                view.layer = LayerMask.NameToLayer("character_net");
                 view.GetComponent<ZNetView>().m_session = 2;
                 Observer = view.GetComponent<Player>();
                 Console.WriteLine("[observer] another client sees the player");

@@ -501,7 +501,12 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public void MovePosition(Vector3 target) => transform.position = target;
+        // Moves there unless the object's collider would overlap another solid one, as the physics would stop it.
+        public void MovePosition(Vector3 target)
+        {
+            var own = GetComponent<Collider>();
+            if (own == null || !Physics.Overlaps(own, target - transform.position)) transform.position = target;
+        }
     }
 
     public struct RaycastHit
@@ -540,6 +545,17 @@ namespace UnityEngine
                     Math.Clamp(position.y, b.center.y - e.y, b.center.y + e.y), Math.Clamp(position.z, b.center.z - e.z, b.center.z + e.z));
                 return Vector3.Distance(closest, position) <= radius;
             }).ToArray();
+        }
+
+        internal static bool Overlaps(Collider collider, Vector3 offset)
+        {
+            var a = collider.bounds;
+            return Live(LayerMask.GetMask("Default", "static_solid", "piece", "terrain", "character")).Any(c =>
+            {
+                var b = c.bounds;
+                return c.transform.root != collider.transform.root && Math.Abs(a.center.x + offset.x - b.center.x) < a.extents.x + b.extents.x
+                    && Math.Abs(a.center.y + offset.y - b.center.y) < a.extents.y + b.extents.y && Math.Abs(a.center.z + offset.z - b.center.z) < a.extents.z + b.extents.z;
+            });
         }
 
         // True when the segment enters a collider's box; one it starts inside is not hit, as in Unity.

@@ -90,9 +90,10 @@ public class FormTests
     [Fact]
     public void FenringLeapsForwardAndClaws()
     {
-        var output = Fresh(Cursed, "night", "key G", "wait 2", "spawn Wolf 8", "mouse 2", "wait 2", "status");
+        var output = Fresh(Cursed, "night", "key G", "wait 2", "spawn Wolf", "mouse 2", "wait 2");
+        Assert.Contains("[anim] Player(Clone): attack_jump", output);
         Assert.Contains("Wolf(Clone) takes 95 slash damage", output);
-        Assert.True(Me.transform.position.z > 6f);
+        Assert.InRange(Me.transform.position.z, 0.5f, 1.2f);
     }
 
     [Fact]
