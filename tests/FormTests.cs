@@ -77,6 +77,7 @@ public class FormTests
         Assert.Contains("Wolf(Clone) takes 60 slash damage", output);
         Assert.DoesNotContain("Fenring(Clone) takes", output);
         Assert.DoesNotContain("swing", output);
+        Assert.DoesNotContain("swing", Capture(() => Me.GetComponent<ZSyncAnimation>().SetTrigger("swing")));
 
         Me.GetSkills().CheatRaiseSkill("Unarmed", 10);
         Assert.Contains("Wolf(Clone) takes 120 slash damage", Run("mouse 1", "wait 1.5"));
