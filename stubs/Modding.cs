@@ -102,7 +102,6 @@ namespace Jotunn.Entities
     public class CustomRecipe
     {
         public RecipeConfig Config { get; }
-        public Recipe Recipe { get; internal set; }
         public CustomRecipe(RecipeConfig config) { Config = config; }
     }
 }
@@ -158,7 +157,6 @@ namespace Jotunn.Managers
             recipe.m_amount = config.Amount;
             recipe.m_craftingStation = PrefabManager.Cache.GetPrefab<CraftingStation>(config.CraftingStation);
             recipe.m_resources = config.Requirements.Select(r => new Piece.Requirement { m_resItem = PrefabManager.Cache.GetPrefab<ItemDrop>(r.Item), m_amount = r.Amount }).ToArray();
-            customRecipe.Recipe = recipe;
             ObjectDB.instance.m_recipes.Add(recipe);
             return true;
         }

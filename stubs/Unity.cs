@@ -33,7 +33,6 @@ namespace UnityEngine
         // pointed at the copies), names the clone "X(Clone)" and runs Awake on its components.
         internal static T Clone<T>(T original, Transform parent, Vector3? position, Quaternion? rotation, bool asPrefab) where T : Object
         {
-            if (original is ScriptableObject so) return (T)(object)Engine.CopyValue(so, null, true);
             GameObject source = original is Component c ? c.gameObject : (GameObject)(object)original;
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             GameObject copy = CopyTree(source, map);
@@ -42,7 +41,7 @@ namespace UnityEngine
             foreach (var pair in map.ToList())
                 if (pair.Value is Component comp && !(comp is Transform))
                     foreach (var field in Engine.Fields(comp.GetType()))
-                        field.SetValue(comp, Engine.CopyValue(field.GetValue(comp), map, false));
+                        field.SetValue(comp, Engine.CopyValue(field.GetValue(comp), map));
             if (parent != null) copy.transform.SetParent(parent, false);
             if (position.HasValue) copy.transform.position = position.Value;
             if (rotation.HasValue) copy.transform.rotation = rotation.Value;
@@ -85,7 +84,6 @@ namespace UnityEngine
             else if (obj is Component comp)
             {
                 if (comp is Behaviour b && b.enabled && comp.gameObject.IsLive) Engine.Message(b, "OnDisable");
-                if (comp is MonoBehaviour mb && comp.gameObject.IsLive) Engine.Message(mb, "OnDestroy");
                 comp.gameObject.m_components.Remove(comp);
             }
             obj.m_destroyed = true;
@@ -107,7 +105,6 @@ namespace UnityEngine
         public int layer;
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -115,7 +112,6 @@ namespace UnityEngine
             m_components.Add(transform);
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public void SetActive(bool value) => m_active = value;
         internal bool IsLive => this && !transform.root.gameObject.m_isPrefab;
@@ -160,7 +156,6 @@ namespace UnityEngine
         public Transform transform => m_gameObject.transform;
         public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(string type) => m_gameObject.GetComponent(type);
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
@@ -174,9 +169,8 @@ namespace UnityEngine
             get => m_enabled;
             set
             {
-                if (m_enabled == value) return;
+                if (m_enabled && !value && gameObject.IsLive) Engine.Message(this, "OnDisable");
                 m_enabled = value;
-                if (gameObject.IsLive) Engine.Message(this, value ? "OnEnable" : "OnDisable");
             }
         }
     }
@@ -192,8 +186,6 @@ namespace UnityEngine
             Engine.Step(co);
             return co;
         }
-        public void StopCoroutine(Coroutine co) => Engine.s_coroutines.Remove(co);
-        public void StopAllCoroutines() => Engine.s_coroutines.RemoveAll(c => c.m_owner == this);
     }
 
     public class YieldInstruction { }
@@ -251,7 +243,6 @@ namespace UnityEngine
             {
                 s_behaviours.Add(mb);
                 Message(mb, "Awake");
-                if (mb.enabled && mb) Message(mb, "OnEnable");
             }
         }
 
@@ -281,23 +272,22 @@ namespace UnityEngine
 
         // Member-wise copy as Unity's serializer would: objects inside the cloned tree are mapped to
         // their copies, other engine objects stay shared, collections and [Serializable] data are copied.
-        internal static object CopyValue(object value, Dictionary<object, object> map, bool deep)
+        internal static object CopyValue(object value, Dictionary<object, object> map)
         {
             if (value == null || value is string || value.GetType().IsValueType || value is Delegate) return value;
-            if (value is Object o && !deep) return map != null && map.TryGetValue(o, out var mapped) ? mapped : value;
+            if (value is Object o) return map.TryGetValue(o, out var mapped) ? mapped : value;
             if (value is Array array)
             {
                 var copy = (Array)array.Clone();
-                for (int i = 0; i < copy.Length; i++) copy.SetValue(CopyValue(copy.GetValue(i), map, false), i);
+                for (int i = 0; i < copy.Length; i++) copy.SetValue(CopyValue(copy.GetValue(i), map), i);
                 return copy;
             }
             var type = value.GetType();
             if (type.IsGenericType && value is IEnumerable && type.Namespace == "System.Collections.Generic")
                 return Activator.CreateInstance(type, value);
-            if (!deep && !type.IsDefined(typeof(SerializableAttribute), false)) return value;
+            if (!type.IsDefined(typeof(SerializableAttribute), false)) return value;
             var clone = Shallow(value);
-            foreach (var f in Fields(type)) f.SetValue(clone, CopyValue(f.GetValue(value), map, false));
-            if (clone is Object co) co.m_destroyed = false;
+            foreach (var f in Fields(type)) f.SetValue(clone, CopyValue(f.GetValue(value), map));
             return clone;
         }
     }
@@ -345,7 +335,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.WriteLine("[error] " + message);
     }
 
@@ -381,14 +370,6 @@ namespace UnityEngine
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new Quaternion(0, 0, 0, 1);
-        public static Quaternion Euler(float x, float y, float z)
-        {
-            double r = Math.PI / 360.0;
-            var qx = new Quaternion((float)Math.Sin(x * r), 0, 0, (float)Math.Cos(x * r));
-            var qy = new Quaternion(0, (float)Math.Sin(y * r), 0, (float)Math.Cos(y * r));
-            var qz = new Quaternion(0, 0, (float)Math.Sin(z * r), (float)Math.Cos(z * r));
-            return qy * qx * qz;
-        }
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
             a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
@@ -411,7 +392,7 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
+        public Transform parent => m_parent;
         public Transform root => m_parent == null ? this : m_parent.root;
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
@@ -448,7 +429,7 @@ namespace UnityEngine
         public string name;
         public AnimatorControllerParameterType type;
     }
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Float = 1, Bool = 4, Trigger = 9 }
 
     // Holds the parameters its placeholder declares; setting a trigger prints it.
     public class Animator : Behaviour

@@ -192,8 +192,6 @@ public class Character : MonoBehaviour, IDestructible
     public bool IsCrouching() => m_crouchToggled;
     public bool IsDead() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool(s_dead) : m_currentHealth <= 0f;
 
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
-
     // Applies each damage type with the status effects' modifiers, dies at 0 health, then OnDamaged.
     public void Damage(HitData hit)
     {
@@ -342,7 +340,7 @@ public class Player : Character
         return null;
     }
 
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) => Console.WriteLine($"[message] {msg}");
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) => Console.WriteLine($"[message] {msg}");
 
     public float GetEitr() => m_eitr;
     public float GetMaxEitr() => m_maxEitr;
