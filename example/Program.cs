@@ -100,14 +100,17 @@ public static class Host
                 UnityEngine.Object.Destroy(attacker);
                 break;
             case "give":
-                player.GetInventory().AddItem(Item(args[0]), (int)Number(args, 1, 1f));
-                Console.WriteLine($"[inventory] +{(int)Number(args, 1, 1f)} {args[0]}");
+                int amount = (int)Number(args, 1, 1f);
+                player.GetInventory().AddItem(Item(args[0]), amount);
+                Console.WriteLine($"[inventory] +{amount} {args[0]}");
                 break;
             case "eat":
+                // One from the inventory, or else a fresh one.
                 var item = player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == args[0]);
+                var fresh = item == null ? Item(args[0]) : null;
                 var eaten = item != null
                     ? player.ConsumeItem(player.GetInventory(), item)
-                    : player.ConsumeItem(null, new ItemDrop.ItemData { m_shared = Item(args[0]).GetComponent<ItemDrop>().m_itemData.m_shared, m_dropPrefab = Item(args[0]) });
+                    : player.ConsumeItem(null, new ItemDrop.ItemData { m_shared = fresh.GetComponent<ItemDrop>().m_itemData.m_shared, m_dropPrefab = fresh });
                 Console.WriteLine(eaten ? $"[eat] {args[0]}" : $"error: {args[0]} can't be eaten now");
                 break;
             case "craft":
