@@ -195,6 +195,7 @@ namespace FenrirCurseMod
         {
             isShootingFire = false;
             FenrirNet.SetFire(false);
+            cultistAnim.SetBool("attack_fire", false);
             cultistAnim.ResetTrigger("attack_flames");
             
             if (fireEffectInstance != null)

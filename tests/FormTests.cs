@@ -116,6 +116,7 @@ public class FormTests
         Assert.InRange(Count(output, "Fenring(Clone) takes 20 fire damage"), 4, 5);
         Assert.True(Me.GetEitr() < 40f);
         Assert.DoesNotContain("takes", Run("wait 1"));
+        Assert.False(Me.GetComponentInChildren<FenrirCurseMod.CultistFormBehavior>().GetComponentInChildren<Animator>().GetBool("attack_fire"));
 
         output = Run("mouse 1 5", "status");
         Assert.Equal(0f, Me.GetEitr());
