@@ -217,7 +217,7 @@ namespace FenrirCurseMod
             float skillLevel = Player.m_localPlayer.GetSkillLevel(Skills.SkillType.ElementalMagic);
             float finalDamage = 20f + (skillLevel * 0.5f);
 
-            int unarmedMask = LayerMask.GetMask(
+            int fireMask = LayerMask.GetMask(
                 "Default",
                 "static_solid",
                 "Default_small",
@@ -232,7 +232,7 @@ namespace FenrirCurseMod
                 "vehicle"
             );
 
-            Collider[] hits = Physics.OverlapSphere(attackPos, range, unarmedMask);
+            Collider[] hits = Physics.OverlapSphere(attackPos, range, fireMask);
             HashSet<GameObject> fireHitObjects = new HashSet<GameObject>();
 
             foreach (Collider hit in hits)

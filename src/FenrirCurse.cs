@@ -201,7 +201,7 @@ namespace FenrirCurseMod
                 {
                     if (!isTransformed)
                     {
-                        StartCoroutine(TransformIntoWolfRoutine(true));
+                        StartCoroutine(TransformIntoFormRoutine(true));
                     }
                     else
                     {
@@ -214,7 +214,7 @@ namespace FenrirCurseMod
                     {
                         if (!isTransformed)
                         {
-                            StartCoroutine(TransformIntoWolfRoutine(false));
+                            StartCoroutine(TransformIntoFormRoutine(false));
                         }
                         else
                         {
@@ -240,7 +240,7 @@ namespace FenrirCurseMod
             }
         }
 
-        private IEnumerator TransformIntoWolfRoutine(bool isCanineForm = false)
+        private IEnumerator TransformIntoFormRoutine(bool isCanineForm = false)
         {
             isTransformingSequence = true;
 
@@ -410,16 +410,16 @@ namespace FenrirCurseMod
                 }
             }
 
-            GameObject wolfPrefab = PrefabManager.Cache.GetPrefab<GameObject>(targetPrefab);
+            GameObject formPrefab = PrefabManager.Cache.GetPrefab<GameObject>(targetPrefab);
 
-            if (wolfPrefab != null && humanVisual != null)
+            if (formPrefab != null && humanVisual != null)
             {
                 humanVisual.localScale = Vector3.one * 0.001f;
 
-                Transform wolfVisual = wolfPrefab.transform.Find("Visual");
-                if (wolfVisual != null)
+                Transform formVisual = formPrefab.transform.Find("Visual");
+                if (formVisual != null)
                 {
-                    currentTransformation = GameObject.Instantiate(wolfVisual.gameObject, Player.m_localPlayer.transform);
+                    currentTransformation = GameObject.Instantiate(formVisual.gameObject, Player.m_localPlayer.transform);
                     currentTransformation.transform.localPosition = Vector3.zero;
                     currentTransformation.transform.localRotation = Quaternion.identity;
 

@@ -319,7 +319,7 @@ namespace FenrirCurseMod
             if (nv != null) nv.GetZDO().Set(FormKey, prefabName ?? "");
         }
 
-        /// <summary>Writes the Fire Mod state. Owner only.</summary>
+        /// <summary>Writes the fire state. Owner only.</summary>
         public static void SetFire(bool on)
         {
             var nv = LocalOwnedView();

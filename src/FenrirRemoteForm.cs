@@ -79,7 +79,7 @@ namespace FenrirCurseMod
 
 		private void ApplyForm(string form)
 		{
-			var transformed = string.IsNullOrEmpty(m_form);
+			var wasHuman = string.IsNullOrEmpty(m_form);
 			m_form = form;
 			ClearForm();
 			if (!m_player.IsDead())
@@ -133,7 +133,7 @@ namespace FenrirCurseMod
 			}
 
 			// Howl when taking a form from the untransformed state.
-			if (transformed && ZNetScene.instance != null)
+			if (wasHuman && ZNetScene.instance != null)
 			{
 				GameObject howl = ZNetScene.instance.GetPrefab("sfx_wolf_howl");
 				if (howl == null)
@@ -206,7 +206,7 @@ namespace FenrirCurseMod
 				return;
 			}
 			var onGround = m_playerAnim.GetBool(OnGround);
-			var crouching = !onGround || m_playerAnim.GetBool(Crouching);
+			var idle = !onGround || m_playerAnim.GetBool(Crouching);
 			if (m_formParams.Contains("onGround"))
 			{
 				m_formAnim.SetBool(OnGround, onGround);
@@ -217,11 +217,11 @@ namespace FenrirCurseMod
 			}
 			if (m_formParams.Contains("forward_speed"))
 			{
-				m_formAnim.SetFloat(ForwardSpeed, crouching ? 0f : m_playerAnim.GetFloat(ForwardSpeed));
+				m_formAnim.SetFloat(ForwardSpeed, idle ? 0f : m_playerAnim.GetFloat(ForwardSpeed));
 			}
 			if (m_formParams.Contains("sideway_speed"))
 			{
-				m_formAnim.SetFloat(SidewaySpeed, crouching ? 0f : m_playerAnim.GetFloat(SidewaySpeed));
+				m_formAnim.SetFloat(SidewaySpeed, idle ? 0f : m_playerAnim.GetFloat(SidewaySpeed));
 			}
 		}
 

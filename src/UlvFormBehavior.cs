@@ -14,7 +14,7 @@ using Jotunn.Utils;
 namespace FenrirCurseMod
 {
     // -------------------------------------------------------------------------
-    // ULV LEADER BEHAVIOR: Copies player animation states onto the ulv model
+    // ULV BEHAVIOR: Copies player animation states onto the ulv model
     // -------------------------------------------------------------------------
     public class UlvFormBehavior : MonoBehaviour
     {
