@@ -395,7 +395,7 @@ namespace FenrirCurseMod
             {
                 if (isEnhanced)
                 {
-                    targetPrefab = FenrirWhiteberry.IsActive(Player.m_localPlayer) ? "Fenring_Cultist_Hildir" : "Fenring_Cultist";
+                    targetPrefab = FenrirWhiteberry.IsActive(Player.m_localPlayer) ? FenrirWhiteberry.WhitePrefab : FenrirWhiteberry.CultistPrefab;
                 }
                 else
                 {
@@ -570,7 +570,7 @@ namespace FenrirCurseMod
             {
                 Player.m_localPlayer.m_customData.Remove("FenrirCurse_Active");
                 Player.m_localPlayer.m_customData.Remove("EnhancedCurse_Active");
-                Player.m_localPlayer.m_customData.Remove("WhiteBerry_Active");
+                Player.m_localPlayer.m_customData.Remove(FenrirWhiteberry.FlagKey);
                 FenrirCompendium.Refresh(Player.m_localPlayer);
                 
                 Player.m_localPlayer.GetSEMan().RemoveStatusEffect("SE_FenrirCurse".GetStableHashCode());

@@ -39,7 +39,7 @@ namespace FenrirCurseMod
 			}
 			if (m_nview != null)
 			{
-				m_nview.Register<string, string>("FenrirCurse_Anim", RPC_Anim);
+				m_nview.Register<string, string>(FenrirNet.RPC_Anim, RPC_Anim);
 			}
 		}
 
