@@ -320,7 +320,7 @@ namespace FenrirCurseMod
             cultistAnim.SetFloat("forward_speed", 0f);
             cultistAnim.SetFloat("sideway_speed", 0f);
 
-            // Trigger the new dual combo animation
+            // Trigger the dual combo animation
             FenrirNet.Trigger(cultistAnim, "attack_claw_double");
 
             yield return new WaitForSeconds(0.6f); // Wait for exact double hit sweep frame
@@ -389,7 +389,7 @@ namespace FenrirCurseMod
                     if (Vector3.Angle(Player.m_localPlayer.transform.forward, dirToTarget) < 70f)
                     {
                         // Raycast check to prevent hitting through walls
-                        if (!Physics.Linecast(playerPos + Vector3.up * 1.5f, hitPoint, out RaycastHit rayHit,
+                        if (!Physics.Linecast(playerPos + Vector3.up * 1.5f, hitPoint, out _,
                             LayerMask.GetMask("Default", "static_solid", "terrain", "piece")))
                         {
                             HitData claws = new HitData();

@@ -32,7 +32,7 @@ namespace FenrirCurseMod
                 string animalType = "";
 
                 // Cultists: 50% chance
-                if (attackerName.Contains("Fenring_Cultist") || attackerName.Contains("Cultist"))
+                if (attackerName.Contains("Cultist"))
                 {
                     infectionChance = 0.50f;
                     animalType = "Cultist";

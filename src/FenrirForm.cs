@@ -241,7 +241,7 @@ namespace FenrirCurseMod
                     if (Vector3.Angle(Player.m_localPlayer.transform.forward, dirToTarget) < 70f)
                     {
                         // Raycast obstacle check
-                        if (!Physics.Linecast(playerPos + Vector3.up * 1.5f, hitPoint, out RaycastHit rayHit, 
+                        if (!Physics.Linecast(playerPos + Vector3.up * 1.5f, hitPoint, out _, 
                             LayerMask.GetMask("Default", "static_solid", "terrain", "piece")))
                         {
                             HitData claws = new HitData();

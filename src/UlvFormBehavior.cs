@@ -90,14 +90,7 @@ namespace FenrirCurseMod
             
             try { FenrirNet.Trigger(ulvAnim, triggerName); } catch { }
 
-            if (triggerName == "attack_bite")
-            {
-                PlaySFX("sfx_ulv_attack", "sfx_wolf_attack", "sfx_fenring_attack");
-            }
-            else
-            {
-                PlaySFX("sfx_ulv_attack", "sfx_wolf_attack", "sfx_fenring_attack");
-            }
+            PlaySFX("sfx_ulv_attack", "sfx_wolf_attack", "sfx_fenring_attack");
 
             yield return new WaitForSeconds(dmgDelay);
             FenrirNet.PlayFx("sfx_wood_hit");
