@@ -423,7 +423,7 @@ namespace FenrirCurseMod
                     currentTransformation.transform.localPosition = Vector3.zero;
                     currentTransformation.transform.localRotation = Quaternion.identity;
 
-                    Component animEvent = currentTransformation.GetComponent("AnimEvent");
+                    Component animEvent = currentTransformation.GetComponent("CharacterAnimEvent");
                     if (animEvent != null)
                     {
                         Destroy(animEvent);

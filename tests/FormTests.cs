@@ -16,6 +16,7 @@ public class FormTests
         Assert.DoesNotContain("[power]", output);
         Assert.Contains("attached: Visual [Body] scale 0.001; Visual(Clone) [Fenring] scale 1", output);
         Assert.True(Has("SE_FenrirForm"));
+        Assert.Null(Me.GetComponentInChildren<FenrirCurseMod.FenrirFormBehavior>().GetComponent<CharacterAnimEvent>());
 
         output = Run("key G", "wait 2", "status");
         Assert.Contains("You returned to human form.", output);
