@@ -142,15 +142,15 @@ namespace FenrirCurseMod
             }
             ItemManager.Instance.AddItem(testBerry);
 
-            CustomItem customItem = new CustomItem("Potion_FenrirCure", "MeadFrostResist");
-            if (customItem.ItemPrefab != null)
+            CustomItem curePotion = new CustomItem("Potion_FenrirCure", "MeadFrostResist");
+            if (curePotion.ItemPrefab != null)
             {
-                ItemDrop id = customItem.ItemDrop;
+                ItemDrop id = curePotion.ItemDrop;
                 id.m_itemData.m_shared.m_name = "Purifying Potion";
                 id.m_itemData.m_shared.m_description = "Permanently removes Fenrir's curse.";
                 id.m_itemData.m_shared.m_consumeStatusEffect = cureSE;
             }
-            ItemManager.Instance.AddItem(customItem);
+            ItemManager.Instance.AddItem(curePotion);
 
             var recipe = new RecipeConfig();
             recipe.Item = "Potion_FenrirCure";
