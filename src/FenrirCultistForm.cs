@@ -92,6 +92,7 @@ namespace FenrirCurseMod
                     // 2. Howl (O key)
                     if (FenrirInput.KeyDown(KeyCode.O))
                     {
+                        if (isShootingFire) StopFire();
                         StartCoroutine(HowlRoutine());
                     }
 
@@ -251,7 +252,6 @@ namespace FenrirCurseMod
                     {
                         // Prevents double flame damage if multiple hitboxes (feet, arms, etc) are targeted
                         if (fireHitObjects.Contains(destructibleGo)) continue;
-                        fireHitObjects.Add(destructibleGo);
                     }
 
                     Vector3 hitPoint = hit.bounds.center;
@@ -271,6 +271,7 @@ namespace FenrirCurseMod
                         
                         firedmg.SetAttacker(Player.m_localPlayer);
                         
+                        fireHitObjects.Add(destructibleGo);
                         // Apply the fire damage hit
                         destructible.Damage(firedmg);
                         
@@ -379,7 +380,6 @@ namespace FenrirCurseMod
                     if (destructibleGo != null)
                     {
                         if (clawHitObjects.Contains(destructibleGo)) continue;
-                        clawHitObjects.Add(destructibleGo);
                     }
 
                     Vector3 hitPoint = hit.bounds.center;
@@ -389,8 +389,8 @@ namespace FenrirCurseMod
                     if (Vector3.Angle(Player.m_localPlayer.transform.forward, dirToTarget) < 70f)
                     {
                         // Raycast check to prevent hitting through walls
-                        if (!Physics.Linecast(playerPos + Vector3.up * 1.5f, hitPoint, out _,
-                            LayerMask.GetMask("Default", "static_solid", "terrain", "piece")))
+                        if (!Physics.Linecast(playerPos + Vector3.up * 1.5f, hitPoint, out RaycastHit blocker,
+                            LayerMask.GetMask("Default", "static_solid", "terrain", "piece")) || blocker.collider.GetComponentInParent<IDestructible>() == destructible)
                         {
                             HitData claws = new HitData();
                             claws.m_damage.m_slash = finalDamage;
@@ -405,6 +405,7 @@ namespace FenrirCurseMod
 
                             claws.SetAttacker(Player.m_localPlayer);
 
+                            clawHitObjects.Add(destructibleGo);
                             // Apply the native vanilla-compatible Fenrir unarmed hit
                             destructible.Damage(claws);
                         }

@@ -231,7 +231,6 @@ namespace FenrirCurseMod
                     if (destructibleGo != null)
                     {
                         if (clawHitObjects.Contains(destructibleGo)) continue;
-                        clawHitObjects.Add(destructibleGo);
                     }
 
                     Vector3 hitPoint = hit.bounds.center;
@@ -241,8 +240,8 @@ namespace FenrirCurseMod
                     if (Vector3.Angle(Player.m_localPlayer.transform.forward, dirToTarget) < 70f)
                     {
                         // Raycast obstacle check
-                        if (!Physics.Linecast(playerPos + Vector3.up * 1.5f, hitPoint, out _, 
-                            LayerMask.GetMask("Default", "static_solid", "terrain", "piece")))
+                        if (!Physics.Linecast(playerPos + Vector3.up * 1.5f, hitPoint, out RaycastHit blocker, 
+                            LayerMask.GetMask("Default", "static_solid", "terrain", "piece")) || blocker.collider.GetComponentInParent<IDestructible>() == destructible)
                         {
                             HitData claws = new HitData();
                             claws.m_damage.m_slash = finalDamage;
@@ -257,6 +256,7 @@ namespace FenrirCurseMod
                             
                             claws.SetAttacker(Player.m_localPlayer);
                             
+                            clawHitObjects.Add(destructibleGo);
                             // Apply the native vanilla-compatible Fenrir unarmed hit
                             destructible.Damage(claws);
                         }

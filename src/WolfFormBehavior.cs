@@ -130,14 +130,13 @@ namespace FenrirCurseMod
                     if (tObj != null)
                     {
                         if (hitObjects.Contains(tObj)) continue;
-                        hitObjects.Add(tObj);
                     }
 
                     Vector3 targetPos = hit.bounds.center;
                     Vector3 dirTo = (targetPos - startPos).normalized;
                     if (Vector3.Angle(Player.m_localPlayer.transform.forward, dirTo) < 70f)
                     {
-                        if (!Physics.Linecast(startPos + Vector3.up * 1f, targetPos, out _, LayerMask.GetMask("Default", "static_solid", "terrain", "piece")))
+                        if (!Physics.Linecast(startPos + Vector3.up * 1f, targetPos, out RaycastHit blocker, LayerMask.GetMask("Default", "static_solid", "terrain", "piece")) || blocker.collider.GetComponentInParent<IDestructible>() == target)
                         {
                             HitData hitDataObj = new HitData();
                             hitDataObj.m_damage.m_slash = finalDamage;
@@ -150,6 +149,7 @@ namespace FenrirCurseMod
                             hitDataObj.m_hitType = HitData.HitType.Melee;
                             hitDataObj.m_toolTier = 0;
                             hitDataObj.SetAttacker(Player.m_localPlayer);
+                            hitObjects.Add(tObj);
                             target.Damage(hitDataObj);
                         }
                     }

@@ -84,6 +84,10 @@ public class FormTests
         Assert.Contains("Wolf(Clone) takes 120 slash damage", Run("mouse 1", "wait 1.5"));
         Me.GetSkills().CheatRaiseSkill("Unarmed", -10);
 
+        var stump = PlaceStump();
+        Run("mouse 0", "wait 1.5");
+        Assert.Equal(1, stump.Hits);
+
         Assert.DoesNotContain("takes", Run("spawn woodwall 1", "mouse 0", "wait 1.5"));
         Assert.Contains("[anim] Player(Clone): attack_taunt", Run("key O", "wait 2.5"));
         Assert.Contains("[anim] Player(Clone): swing", Run("key G", "wait 2", "mouse 0"));
@@ -112,7 +116,9 @@ public class FormTests
     {
         Fresh(Cursed, "wait 1", Empower, "night", "key G", "wait 2");
         Assert.Equal(50f, Me.GetMaxEitr());
+        var stump = PlaceStump();
         var output = Run("wait 10", "spawn Fenring", "mouse 1 1", "status");
+        Assert.InRange(stump.Hits, 4, 5);
         Assert.Contains("[fx] fx_fenring_flames", output);
         Assert.InRange(Count(output, "Fenring(Clone) takes 20 fire damage"), 4, 5);
         Assert.True(Me.GetEitr() < 40f);
@@ -123,11 +129,19 @@ public class FormTests
         Assert.Equal(0f, Me.GetEitr());
         Assert.DoesNotContain("fx_fenring_flames(Clone)", output.Substring(output.IndexOf("[status]")));
 
+        int fired = stump.Hits;
         output = Run("wait 3", "mouse 0", "wait 1", "mouse 2", "wait 2", "key O", "wait 2.5");
         Assert.Contains("Fenring(Clone) takes 85 slash damage", output);
         Assert.Contains("Fenring(Clone) takes 140 slash damage", output);
+        Assert.Equal(fired + 2, stump.Hits);
         Assert.Contains("[anim] Player(Clone): attack_taunt", output);
         Assert.DoesNotContain("swing", output);
+
+        // The howl ends the fire.
+        Input.PressMouse(1);
+        output = Run("wait 0.5", "key O", "wait 1", "status");
+        Input.ReleaseMouse(1);
+        Assert.DoesNotContain("fx_fenring_flames(Clone)", output.Substring(output.IndexOf("[status]")));
     }
 
     [Fact]
@@ -138,6 +152,9 @@ public class FormTests
         Assert.Contains("Fenring(Clone) takes 60 slash damage", output);
         Assert.Contains("Fenring(Clone) takes 80 slash damage", output);
         Assert.Contains("[anim] Player(Clone): attack3", output);
+        var stump = PlaceStump();
+        Run("mouse 0", "wait 1");
+        Assert.Equal(1, stump.Hits);
     }
 
     [Fact]
@@ -149,5 +166,8 @@ public class FormTests
         output = Run("spawn Fenring 6", "mouse 2", "wait 1.5");
         Assert.Contains("Fenring(Clone) takes 80 slash damage", output);
         Assert.InRange(Me.transform.position.z, 4f, 5f);
+        var stump = PlaceStump();
+        Run("mouse 0", "wait 1");
+        Assert.Equal(1, stump.Hits);
     }
 }

@@ -50,4 +50,26 @@ public static class World
     public static Player Me => Player.m_localPlayer;
     public static bool Has(string effect) => Me.GetSEMan().HaveStatusEffect(effect.GetStableHashCode());
     public static int Count(string output, string text) => output.Split('\n').Count(l => l.Contains(text));
+
+    // A piece that takes damage, with one collider behind the player, listed first, and one in front.
+    public static Stump PlaceStump()
+    {
+        var go = new GameObject("Stump") { layer = LayerMask.NameToLayer("piece") };
+        go.transform.position = Me.transform.position;
+        go.transform.rotation = Me.transform.rotation;
+        foreach (var ahead in new[] { -0.3f, 1.2f })
+        {
+            var collider = go.AddComponent<Collider>();
+            collider.m_center = new Vector3(0f, 0.5f, ahead);
+            collider.m_size = new Vector3(0.4f, 0.4f, 0.4f);
+        }
+        Host.Spawned.Add(go);
+        return go.AddComponent<Stump>();
+    }
+}
+
+public class Stump : MonoBehaviour, IDestructible
+{
+    public int Hits;
+    public void Damage(HitData hit) => Hits++;
 }
